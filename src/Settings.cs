@@ -63,12 +63,12 @@ namespace SpeedMeter
         // writing to the application folder is not allowed).
         private string path;
 
-        private static string ExeDir
+        internal static string ExeDir
         {
             get { return Path.GetDirectoryName(Application.ExecutablePath); }
         }
 
-        private static string AppDataFile
+        internal static string AppDataFile
         {
             get
             {
