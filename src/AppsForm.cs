@@ -115,8 +115,9 @@ namespace SpeedMeter {
             var left = new List<Process>();
             foreach (Process p in procs) if (!p.WaitForExit(Math.Max(0, (int)(until - DateTime.Now).TotalMilliseconds))) left.Add(p);
             if (left.Count == 0 || !ask(string.Format(Tr.T("q_force"), g.Name))) return;
+            // One that ended by itself while the question was open is no failure.
             foreach (Process p in left)
-                try { p.Kill(); p.WaitForExit(3000); }
+                try { if (!p.HasExited) p.Kill(); p.WaitForExit(3000); }
                 catch { MessageBox.Show(string.Format(Tr.T("close_fail"), g.Name), Program.AppName); return; }
         }
 
