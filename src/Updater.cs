@@ -114,6 +114,7 @@ namespace SpeedMeter {
             row.Controls.Add(page);
             // Docking goes from the last control added to the first, so the notes fill what the others leave.
             Controls.Add(notes); Controls.Add(status); Controls.Add(row); Controls.Add(whatsnew); Controls.Add(head);
+            ActiveControl = now;
         }
 
         // Errors from opening the browser are ignored, as the credit link does.
