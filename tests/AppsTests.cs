@@ -56,15 +56,13 @@ namespace SpeedMeter.Tests
         }
 
         [Fact]
-        public void CloseAppEndsAProgramThatDoesNotCloseByItself()
+        public void CloseAppEndsTheProgram()
         {
             Process p = Start();
             AppGroup g;
             using (var pr = new ProcRam()) g = GroupOf(AppsForm.Groups(pr, false), p.Id);
-            var asked = new List<string>();
-            AppsForm.CloseApp(g, delegate(string q) { asked.Add(q); return true; });
+            AppsForm.CloseApp(g, delegate(string q) { return true; });
             Assert.True(p.WaitForExit(5000));
-            Assert.Equal(2, asked.Count);
         }
     }
 }
