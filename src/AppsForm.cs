@@ -124,7 +124,7 @@ namespace SpeedMeter {
         void Uninstall(AppGroup g) {
             int store = g.Key.IndexOf("\\windowsapps\\");
             if (store >= 0) { UninstallStoreApp(g, store + "\\windowsapps\\".Length); return; }
-            string cmd = FindUninstaller(g.Path.ToLowerInvariant());
+            string cmd = FindUninstaller(g.Key);
             if (cmd == null) {
                 Say(string.Format(Tr.T("no_uninstaller"), g.Name));
                 try { Process.Start("ms-settings:appsfeatures"); } catch { }
