@@ -18,9 +18,8 @@ namespace SpeedMeter {
 
         public AppsForm(MeterForm meter) {
             m = meter; Tr.Lang = m.S.Lang;
-            float k = 1f;
-            try { using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) { k = g.DpiX / 96f; } } catch { }
-            AutoScaleMode = AutoScaleMode.None; Font = m.S.Lang == "bn" ? new Font("Nirmala UI", 9.5f) : new Font("Segoe UI", 9f);
+            float k = SettingsForm.Scale();
+            AutoScaleMode = AutoScaleMode.None; Font = SettingsForm.UiFont(m.S.Lang);
             Text = Tr.T("apps_title"); Icon = MeterForm.AppIcon(); StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size((int)(560 * k), (int)(480 * k)); Padding = new Padding((int)(10 * k));
 

@@ -33,12 +33,12 @@ namespace SpeedMeter {
             // Tr.Lang has to be set before any Tr.T call below, or the labels are built in the
             // previous language.
             m = meter; S = meter.S; Tr.Lang = S.Lang;
-            try { using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) { k = g.DpiX / 96f; } } catch { }
+            k = Scale();
 
             SuspendLayout();
             // The Bangla UI uses a font that has glyphs for that script. Auto scaling is off
             // because every size is multiplied by k by hand.
-            AutoScaleMode = AutoScaleMode.None; Font = S.Lang == "bn" ? new Font("Nirmala UI", 9.5f) : new Font("Segoe UI", 9f);
+            AutoScaleMode = AutoScaleMode.None; Font = UiFont(S.Lang);
             Text = Tr.T("title"); Icon = MeterForm.AppIcon();
             FormBorderStyle = FormBorderStyle.FixedSingle; MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen;
             BackColor = SystemColors.Window;
@@ -156,6 +156,12 @@ namespace SpeedMeter {
             // Handlers are live from here on. The first UpdateLive replaces the "-" placeholders.
             loading = false; UpdateLive();
         }
+
+        /// <summary>
+        /// The DPI scale; 1 when the DPI query throws. The other windows built in code share it and the font.
+        /// </summary>
+        internal static float Scale() { try { using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) { return g.DpiX / 96f; } } catch { return 1f; } }
+        internal static Font UiFont(string lang) { return lang == "bn" ? new Font("Nirmala UI", 9.5f) : new Font("Segoe UI", 9f); }
 
         /// <summary>
         /// Auto-sized controls are given their preferred size now, so their Size is right before

@@ -11,6 +11,7 @@ namespace SpeedMeter
     {
         // Windows' list of installed programs; the setup adds the "Speed Meter" entry under it.
         public const string Key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
+        public const string Entry = Key + "\\" + Program.AppName;
 
         public static void Run()
         {
@@ -46,7 +47,7 @@ namespace SpeedMeter
             // Removing the HKLM entry needs administrator rights, so it may fail.
             foreach (RegistryKey root in new[] { Registry.CurrentUser, Registry.LocalMachine })
             {
-                try { root.DeleteSubKeyTree(Key + "\\" + Program.AppName, false); } catch { }
+                try { root.DeleteSubKeyTree(Entry, false); } catch { }
             }
             // A running exe cannot delete itself: a hidden cmd.exe waits for this process to end, then deletes
             // the exe, and its folder if nothing else is in it.

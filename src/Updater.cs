@@ -83,15 +83,14 @@ namespace SpeedMeter {
         // The setup writes the Uninstall entry and /uninstall removes it, so a copy without one is portable.
         static bool Installed() {
             foreach (RegistryKey root in new[] { Registry.CurrentUser, Registry.LocalMachine })
-                try { using (RegistryKey k = root.OpenSubKey(Uninstaller.Key + "\\" + Program.AppName)) if (k != null) return true; } catch { }
+                try { using (RegistryKey k = root.OpenSubKey(Uninstaller.Entry)) if (k != null) return true; } catch { }
             return false;
         }
 
         Updater(MeterForm meter, UpdateInfo info) {
             m = meter; u = info; Tr.Lang = m.S.Lang;
-            float k = 1f;
-            try { using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) { k = g.DpiX / 96f; } } catch { }
-            AutoScaleMode = AutoScaleMode.None; Font = m.S.Lang == "bn" ? new Font("Nirmala UI", 9.5f) : new Font("Segoe UI", 9f);
+            float k = SettingsForm.Scale();
+            AutoScaleMode = AutoScaleMode.None; Font = SettingsForm.UiFont(m.S.Lang);
             Text = Tr.T("upd_title"); Icon = MeterForm.AppIcon(); StartPosition = FormStartPosition.CenterScreen; TopMost = true;
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
             ClientSize = new Size((int)(460 * k), (int)(300 * k)); Padding = new Padding((int)(12 * k));

@@ -6,8 +6,6 @@ namespace SpeedMeter.Tests
 {
     public class UninstallerTests
     {
-        const string Entry = Uninstaller.Key + "\\" + Program.AppName;
-
         [Fact]
         public void RemoveLeavesNoStartupEntrySettingsOrUninstallEntry()
         {
@@ -17,7 +15,7 @@ namespace SpeedMeter.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(Settings.AppDataFile));
             File.WriteAllText(Settings.AppDataFile, "Lang=en");
             foreach (RegistryKey root in new[] { Registry.CurrentUser, Registry.LocalMachine })
-                using (RegistryKey k = root.CreateSubKey(Entry)) k.SetValue("DisplayName", Program.AppName);
+                using (RegistryKey k = root.CreateSubKey(Uninstaller.Entry)) k.SetValue("DisplayName", Program.AppName);
             Assert.True(Autostart.IsSet());
 
             Uninstaller.Remove();
@@ -27,8 +25,8 @@ namespace SpeedMeter.Tests
                 Assert.Null(run.GetValue(Program.AppName));
             Assert.False(File.Exists(local));
             Assert.False(File.Exists(Settings.AppDataFile));
-            Assert.Null(Registry.CurrentUser.OpenSubKey(Entry));
-            Assert.Null(Registry.LocalMachine.OpenSubKey(Entry));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(Uninstaller.Entry));
+            Assert.Null(Registry.LocalMachine.OpenSubKey(Uninstaller.Entry));
         }
     }
 }
