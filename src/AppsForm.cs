@@ -116,8 +116,8 @@ namespace SpeedMeter {
             if (left.Count == 0 || !ask(string.Format(Tr.T("q_force"), g.Name))) return;
             // One that ended by itself while the question was open is no failure.
             foreach (Process p in left)
-                try { if (!p.HasExited) p.Kill(); p.WaitForExit(3000); }
-                catch { MessageBox.Show(string.Format(Tr.T("close_fail"), g.Name), Program.AppName); return; }
+                try { p.Kill(); p.WaitForExit(3000); }
+                catch { if (!p.HasExited) { MessageBox.Show(string.Format(Tr.T("close_fail"), g.Name), Program.AppName); return; } }
         }
 
         void Uninstall(AppGroup g) {

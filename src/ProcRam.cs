@@ -38,17 +38,20 @@ namespace SpeedMeter {
             IntPtr buf = Marshal.AllocHGlobal((int)size);
             try {
                 if (Native.PdhGetFormattedCounterArray(counter, 0x400u /* PDH_FMT_LARGE */, ref size, out n, buf) != 0) return null;
-                var map = new Dictionary<string, long>();
+                var map = new Dictionary<string, long>(); var seen = new Dictionary<string, int>();
                 // Entry layout assumes 64-bit pointers: name at 0, status at 8, value at 16.
                 int itemSize = 24;          // name ptr + status + pad + 64-bit value
                 for (int i = 0; i < (int)n; i++) {
                     IntPtr p = new IntPtr(buf.ToInt64() + i * itemSize);
                     uint st = (uint)Marshal.ReadInt32(p, 8);
+                    string nm = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p, 0)) ?? "";
+                    // Every process of one program has the same instance name, so the n-th repeat
+                    // becomes name#n. Skipped entries are counted too, which keeps both arrays in step.
+                    int k; seen.TryGetValue(nm, out k); seen[nm] = k + 1;
+                    if (k > 0) nm += "#" + k;
                     // Entries are kept only for status 0 or 1. All other entries are skipped.
                     if (st != 0 && st != 1) continue;
-                    string nm = Marshal.PtrToStringUni(Marshal.ReadIntPtr(p, 0)) ?? "";
                     long val = Marshal.ReadInt64(p, 16);
-                    // When instance names repeat, the last entry read is the one kept.
                     map[nm] = val;
                 }
                 return map;

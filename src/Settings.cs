@@ -79,7 +79,8 @@ namespace SpeedMeter
         }
 
         /// <summary>
-        /// Reads the file next to the .exe first, then the one under %APPDATA%. When neither
+        /// Reads the file next to the .exe first, then the one under %APPDATA%; the latter also when
+        /// the former can't be written. When neither
         /// exists, defaults are returned and the next Save writes next to the .exe.
         /// </summary>
         public static Settings Load()
@@ -88,6 +89,13 @@ namespace SpeedMeter
             string local = Path.Combine(ExeDir, "settings.ini");
             string roaming = AppDataFile;
             string read = File.Exists(local) ? local : (File.Exists(roaming) ? roaming : null);
+            // Save moves to %APPDATA% when the file next to the .exe can't be written, so that
+            // copy is the one to read from then on.
+            if (read == local && File.Exists(roaming))
+            {
+                try { File.OpenWrite(local).Dispose(); }
+                catch { read = roaming; }
+            }
             s.path = read != null ? read : local;        // default write target
             if (read == null) return s;
 

@@ -78,9 +78,10 @@ namespace SpeedMeter {
             auto.CheckedChanged += delegate { if (loading) return; S.TextAuto = auto.Checked; Changed(); };
             Row(Tr.T("textcolor"), auto, clrFg);
             // A new background colour would not show at 0% opacity, so picking one raises the
-            // opacity to 60%.
-            Row(Tr.T("bgcolor"), ColorButton(S.BackColor, c => { S.BackColor = c; if (S.BgOpacity == 0) S.BgOpacity = 60; }));
-            TrackBar bar = new TrackBar(); bar.Minimum = 0; bar.Maximum = 100; bar.TickStyle = TickStyle.None; bar.AutoSize = false;
+            // opacity to 60%, through the slider so that it and its label show it.
+            TrackBar bar = new TrackBar();
+            Row(Tr.T("bgcolor"), ColorButton(S.BackColor, c => { S.BackColor = c; if (S.BgOpacity == 0) bar.Value = 60; }));
+            bar.Minimum = 0; bar.Maximum = 100; bar.TickStyle = TickStyle.None; bar.AutoSize = false;
             bar.Size = new Size((int)(130 * k), (int)(28 * k)); bar.Value = S.BgOpacity; bar.SmallChange = 5; bar.LargeChange = 10;
             Label opv = new Label(); opv.AutoSize = true; opv.Text = S.BgOpacity + "%";
             bar.ValueChanged += delegate { S.BgOpacity = bar.Value; opv.Text = bar.Value + "%"; Changed(); };

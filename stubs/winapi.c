@@ -109,12 +109,7 @@ uint32_t PdhCollectQueryData(Query *q)
             else if (sscanf(line, "RssAnon: %lld kB", &kb) == 1) in.ws = kb * 1024;
         }
         fclose(f);
-        /* Windows names repeats of one program name#1, name#2 ... */
-        int same = 0;
-        for (int i = 0; i < q->n; i++)
-            if (strncmp(q->items[i].name, in.name, strlen(in.name)) == 0 &&
-                (q->items[i].name[strlen(in.name)] == 0 || q->items[i].name[strlen(in.name)] == '#')) same++;
-        if (same) snprintf(in.name + strlen(in.name), sizeof in.name - strlen(in.name), "#%d", same);
+        /* As on Windows, the array gives each process of one program the same name. */
         q->items = realloc(q->items, (q->n + 1) * sizeof(Instance));
         q->items[q->n++] = in;
     }

@@ -36,6 +36,20 @@ namespace SpeedMeter.Tests
         }
 
         [Fact]
+        public void ChoicesSavedUnderAppDataAreReadBackWhileTheExeFolderFileCannotBeWritten()
+        {
+            Settings s = LoadFrom("FontSize=12");
+            // Held open for reading only, the file can't be written, as in a protected install folder.
+            using (new FileStream(Local, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                s.FontSize = 14;
+                s.Save();
+                Assert.Equal(14, Settings.Load().FontSize);
+            }
+            File.Delete(Settings.AppDataFile);
+        }
+
+        [Fact]
         public void OutOfRangeValuesAreClampedAndBadOnesKeepTheirDefault()
         {
             Settings s = LoadFrom("FontSize=40", "BgOpacity=150", "Lang=fr");
