@@ -77,7 +77,7 @@ namespace SpeedMeter
                 s.RamTotalGB = mem.ullTotalPhys / 1073741824.0;
                 s.RamUsedGB = (mem.ullTotalPhys - mem.ullAvailPhys) / 1073741824.0;
                 s.Ram = mem.ullTotalPhys > 0
-                    ? (double)(mem.ullTotalPhys - mem.ullAvailPhys) * 100.0 / mem.ullTotalPhys
+                    ? (mem.ullTotalPhys - mem.ullAvailPhys) * 100.0 / mem.ullTotalPhys
                     : 0;
             }
 
@@ -194,7 +194,7 @@ namespace SpeedMeter
 
                     // Sum all processes per engine; Task Manager shows the
                     // busiest engine, so we report the busiest summed engine.
-                    var byProcess = new Dictionary<string, double>();
+                    var byEngine = new Dictionary<string, double>();
                     // Each item is 24 bytes: name pointer at 0, status at 8, double value at 16.
                     // This layout assumes a 64-bit process.
                     int size = 24;
@@ -209,13 +209,13 @@ namespace SpeedMeter
                         int pos = name.IndexOf("luid_", StringComparison.OrdinalIgnoreCase);
                         // Cutting the name at "luid_" drops the pid part, so all processes on the
                         // same engine add up under one key.
-                        string proc = pos >= 0 ? name.Substring(pos) : name;
+                        string engine = pos >= 0 ? name.Substring(pos) : name;
                         double existing;
-                        byProcess.TryGetValue(proc, out existing);
-                        byProcess[proc] = existing + val;
+                        byEngine.TryGetValue(engine, out existing);
+                        byEngine[engine] = existing + val;
                     }
                     double best = 0;
-                    foreach (double v in byProcess.Values) if (v > best) best = v;
+                    foreach (double v in byEngine.Values) if (v > best) best = v;
                     // Summing can pass 100, so the busiest engine is capped at 100.
                     return best > 100 ? 100 : best;
                 }
@@ -259,11 +259,11 @@ namespace SpeedMeter
                 if (mb < 1000) return Num(mb) + " Mbps";
                 return Num(mb / 1000.0) + " Gbps";
             }
-            double kb2 = bytesPerSec / 1024.0;                      // binary, like Windows
-            if (kb2 < 1000) return Num(kb2) + " KB/s";
-            double mb2 = kb2 / 1024.0;
-            if (mb2 < 1000) return Num(mb2) + " MB/s";
-            return Num(mb2 / 1024.0) + " GB/s";
+            double kib = bytesPerSec / 1024.0;                      // binary, like Windows
+            if (kib < 1000) return Num(kib) + " KB/s";
+            double mib = kib / 1024.0;
+            if (mib < 1000) return Num(mib) + " MB/s";
+            return Num(mib / 1024.0) + " GB/s";
         }
 
         public static string Bytes(long b)
