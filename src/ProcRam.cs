@@ -11,15 +11,15 @@ namespace SpeedMeter {
         private IntPtr query = IntPtr.Zero, cWs = IntPtr.Zero, cId = IntPtr.Zero;
         private readonly bool ok;
         public ProcRam() {
-            try { ok = Native.PdhOpenQuery(null, IntPtr.Zero, out query) == 0 &&
-                       Native.PdhAddEnglishCounter(query, @"\Process(*)\Working Set - Private", IntPtr.Zero, out cWs) == 0 &&
-                       Native.PdhAddEnglishCounter(query, @"\Process(*)\ID Process", IntPtr.Zero, out cId) == 0;
+            try { ok = Native.PdhOpenQuery(null, IntPtr.Zero, out query) == Native.ERROR_SUCCESS &&
+                       Native.PdhAddEnglishCounter(query, @"\Process(*)\Working Set - Private", IntPtr.Zero, out cWs) == Native.ERROR_SUCCESS &&
+                       Native.PdhAddEnglishCounter(query, @"\Process(*)\ID Process", IntPtr.Zero, out cId) == Native.ERROR_SUCCESS;
             } catch { ok = false; }
         }
         public Dictionary<int, long> Read() {
             if (!ok) return null;
             try {
-                if (Native.PdhCollectQueryData(query) != 0) return null;
+                if (Native.PdhCollectQueryData(query) != Native.ERROR_SUCCESS) return null;
                 var ws = ReadArray(cWs); var id = ReadArray(cId);
                 if (ws == null || id == null) return null;
                 var map = new Dictionary<int, long>();
@@ -34,10 +34,10 @@ namespace SpeedMeter {
             // The first call passes no buffer and only learns the size. Any result other than
             // PDH_MORE_DATA means there is nothing to read.
             uint rc = Native.PdhGetFormattedCounterArray(counter, 0x400u /* PDH_FMT_LARGE */, ref size, out n, IntPtr.Zero);
-            if (rc != 0x800007D2 || size == 0) return null;       // PDH_MORE_DATA
+            if (rc != Native.PDH_MORE_DATA || size == 0) return null;
             IntPtr buf = Marshal.AllocHGlobal((int)size);
             try {
-                if (Native.PdhGetFormattedCounterArray(counter, 0x400u /* PDH_FMT_LARGE */, ref size, out n, buf) != 0) return null;
+                if (Native.PdhGetFormattedCounterArray(counter, 0x400u /* PDH_FMT_LARGE */, ref size, out n, buf) != Native.ERROR_SUCCESS) return null;
                 var map = new Dictionary<string, long>(); var seen = new Dictionary<string, int>();
                 // Entry layout assumes 64-bit pointers: name at 0, status at 8, value at 16.
                 int itemSize = 24;          // name ptr + status + pad + 64-bit value
@@ -51,8 +51,7 @@ namespace SpeedMeter {
                     if (k > 0) nm += "#" + k;
                     // Entries are kept only for status 0 or 1. All other entries are skipped.
                     if (st != 0 && st != 1) continue;
-                    long val = Marshal.ReadInt64(p, 16);
-                    map[nm] = val;
+                    map[nm] = Marshal.ReadInt64(p, 16);
                 }
                 return map;
             } finally { Marshal.FreeHGlobal(buf); }
