@@ -142,7 +142,7 @@ namespace SpeedMeter {
 
             // The link covers only the trailing domain text. Its start is counted from the end so
             // the translated credit text can be any length.
-            LinkLabel credit = new LinkLabel(); credit.Text = Tr.T("credit") + "\nSpeed Meter 1.1.0  ·  meter-author.example"; credit.LinkArea = new LinkArea(credit.Text.Length - "meter-author.example".Length, "meter-author.example".Length);
+            LinkLabel credit = new LinkLabel(); credit.Text = Tr.T("credit") + "\n" + Program.AppName + " " + Program.Version + "  ·  meter-author.example"; credit.LinkArea = new LinkArea(credit.Text.Length - "meter-author.example".Length, "meter-author.example".Length);
             credit.AutoSize = true; credit.ForeColor = SystemColors.GrayText;
             // Errors from opening the browser are ignored.
             credit.LinkClicked += delegate { try { System.Diagnostics.Process.Start("https://meter-author.example"); } catch { } };
