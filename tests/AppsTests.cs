@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace SpeedMeter.Tests
@@ -18,6 +19,17 @@ namespace SpeedMeter.Tests
         {
             Process p = Process.Start(exe, "60");
             started.Add(p);
+            // Just started, it still loads and its RAM grows; wait until two reads agree, as the tests compare reads.
+            using (var pr = new ProcRam())
+            {
+                long last = -1, now = 0;
+                for (int i = 0; i < 50 && (now <= 0 || now != last); i++)
+                {
+                    last = now;
+                    Thread.Sleep(100);
+                    if (!pr.Read().TryGetValue(p.Id, out now)) now = 0;
+                }
+            }
             return p;
         }
 
